@@ -72,7 +72,7 @@ namespace DotaInspector
                 Color accent = muted ? Ember : MutedColor;
                 // Hover is worked out from the cursor position on each paint, not from mouse
                 // events.
-                bool hover = ClientRectangle.Contains(PointToClient(Cursor.Position));
+                bool hover = ClientRectangle.Contains(PointToClient(System.Windows.Forms.Cursor.Position));
                 Color surface = muted ? Color.FromArgb(75, 42, 32) : PanelColor;
                 Rectangle surfacePath = new Rectangle(1, 1, Width - 3, Height - 3);
                 using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath())
@@ -1171,7 +1171,7 @@ namespace DotaInspector
             Font = Face(10);
             BackColor = BackgroundColor;
             ForeColor = TextColor;
-            Rectangle work = Screen.FromPoint(Cursor.Position).WorkingArea;
+            Rectangle work = Screen.FromPoint(System.Windows.Forms.Cursor.Position).WorkingArea;
             ClientSize = new Size(Math.Min(1180, work.Width - 40), Math.Min(850, work.Height - 62));
             MinimumSize = new Size(Math.Min(670, work.Width), Math.Min(420, work.Height));
             try

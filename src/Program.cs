@@ -75,7 +75,8 @@ namespace DotaInspector
         }
         static ClientVersions Fetch()
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.fendavex.example/voice/version");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
+                    System.Configuration.ConfigurationManager.AppSettings["VersionPolicyUrl"] ?? "https://api.fendavex.example/voice/version");
             request.Headers["X-FendaVex-Version"] = "0.13.1";
             // Redirects are not followed, so the policy only comes from this host. The cache is
             // bypassed so a stale policy is never served.
@@ -296,7 +297,8 @@ namespace DotaInspector
     sealed class LiveTeam
     {
         const string Settings = @"HKEY_CURRENT_USER\Software\FendaVex\MatchTracker";
-        const string Endpoint =
+        static readonly string Endpoint =
+                System.Configuration.ConfigurationManager.AppSettings["RealtimeStatsUrl"] ??
                 "https://www.dota2.com/webapi/IDOTA2MatchStats/GetRealtimeStats/v001?server_steam_id=";
         string key, side;
         DateTime retry, started;

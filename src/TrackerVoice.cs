@@ -76,7 +76,7 @@ internal sealed class TrackerVoice : IDisposable {
     public Task Completion { get; private set; }
 
     public TrackerVoice(string id)
-        : this(id, new Uri("wss://api.voiceservice.example/voice/connect"), () => new VoiceAudio(), VoiceAudio.Gate) { }
+        : this(id, new Uri(System.Configuration.ConfigurationManager.AppSettings["VoiceConnectUrl"] ?? "wss://api.voiceservice.example/voice/connect"), () => new VoiceAudio(), VoiceAudio.Gate) { }
 
     internal TrackerVoice(string id, Uri endpoint, Func<IVoiceAudio> createAudio, Func<bool, bool, bool, bool> transmit, Func<string, string> deviceKey = null) {
         account = id; this.endpoint = endpoint; this.createAudio = createAudio; this.transmit = transmit; this.deviceKey = deviceKey ?? (player => VoiceDevice.KeyFor(player, @"HKEY_CURRENT_USER\Software\UnMuteDota\TrackerVoice"));
