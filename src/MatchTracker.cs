@@ -82,9 +82,13 @@ internal sealed class MatchTracker {
             if (status.team != null) live.Remember(status);
             return;
         }
+        status.team = live.Find(status) ?? (file == null || file.resultId != status.matchId ? null : FileTeam(file, status.steamId));
+    }
+
+    // The side in the file's own player list, which belongs to the file's result id.
+    private static string FileTeam(MatchFile file, string steamId) {
         string side;
-        status.team = live.Find(status) ?? (file != null && file.resultId == status.matchId &&
-            file.teams.TryGetValue((uint)ulong.Parse(status.steamId), out side) ? side : null);
+        return file.teams.TryGetValue((uint)ulong.Parse(steamId), out side) ? side : null;
     }
 
     private void AfterMatch(MatchStatus status, MatchFile file, string token) {
@@ -95,6 +99,7 @@ internal sealed class MatchTracker {
         status.matchId = id;
         status.matchScope = "last";
         status.winner = winner;
+        status.team = FileTeam(file, status.steamId);
         status.endedAtMs = new DateTimeOffset(file.written).ToUnixTimeMilliseconds();
         if (token == "#DOTA_RP_POST_GAME") status.activity = "Match over · " + winner;
     }

@@ -31,7 +31,7 @@ internal sealed class TrackerDesktop : ApplicationContext {
         Tray.Icon = window.Icon ?? SystemIcons.Application;
         Tray.ContextMenu = new ContextMenu(new[] {
             new MenuItem("Open " + AppInfo.Name, (caller, arguments) => ShowWindow()),
-            new MenuItem("Exit", (caller, arguments) => ExitThread())
+            new MenuItem("Exit", (caller, arguments) => window.Close())
         });
         Tray.DoubleClick += (caller, arguments) => ShowWindow();
         window.UpdateNotice += notice => {
@@ -76,7 +76,6 @@ internal sealed class TrackerDesktop : ApplicationContext {
     protected override void ExitThreadCore() {
         talk.Stop();
         Tray.Visible = false;
-        if (!window.IsDisposed) window.Close();
         base.ExitThreadCore();
     }
 

@@ -196,5 +196,42 @@ public class CommandLineTests {
             Assert.Equal("", run.Out);
         }
     }
+
+    [Fact]
+    public void InGameStatusThroughTheSteamAndStatsStandIns() {
+        using (var box = new Sandbox()) {
+            string setup = Path.Combine(Sandbox.Root, "stubs", "setup.sh"), folder = Path.Combine(box.Folder, "standin");
+            Assert.Equal(0, box.Start("sh", setup, folder).Exit);
+            try {
+                box.Environment["LD_LIBRARY_PATH"] = Path.Combine(Sandbox.Root, "stubs", "bin");
+                var presence = Parse(box.Run("--player-status").Out);
+                Assert.Equal(true, presence["dotaRunning"]);
+                Assert.Equal("Stand-in Player", presence["player"]);
+                Assert.Equal("#DOTA_RP_PLAYING_AS", presence["presence"]);
+                Assert.Equal("axe", presence["hero"]);
+                Assert.Equal(12, presence["level"]);
+                Assert.Equal(22, presence["gameModeId"]);
+                Assert.Equal("90071996842377216", presence["watchableGameId"]);
+
+                string matches = Path.Combine(box.Folder, "matches.json");
+                File.WriteAllText(matches, "[{\"match\":{\"match_id\":\"7300000001\",\"server_steam_id\":\"90071996842377216\",\"game_state\":5}," +
+                    "\"teams\":[{\"team_number\":3,\"players\":[{\"accountid\":39734273}]}]}]");
+                DateTime lobby = DateTime.UtcNow.AddMinutes(-5);
+                DotaFiles.Write(Path.Combine(folder, "Steam"), 76561198000000001, DotaFiles.LastMatch(7300000001, 7299999999, 2), lobby, 10, 90071996842377216);
+                using (var service = new VoiceService(matches)) {
+                    box.Install(service);
+                    var status = Parse(box.Run("--match-status").Out);
+                    Assert.Equal(true, status["inGame"]);
+                    Assert.Equal("Playing axe · Level 12", status["activity"]);
+                    Assert.Equal("7300000001", status["matchId"]);
+                    Assert.Equal("90071996842377216", status["serverId"]);
+                    Assert.Equal("90071996842377216", status["lobbyId"]);
+                    Assert.Equal("Dire", status["team"]);
+                }
+            } finally {
+                box.Start("sh", setup, folder, "stop");
+            }
+        }
+    }
 }
 }

@@ -44,8 +44,10 @@ internal sealed class Sandbox : IDisposable {
 
     internal sealed class Result { public int Exit; public string Out, Error; }
 
-    internal Result Run(params string[] args) {
-        var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) {
+    internal Result Run(params string[] args) { return Start("mono", new[] { exe }.Concat(args).ToArray()); }
+
+    internal Result Start(string program, params string[] args) {
+        var start = new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a + "\""))) {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8
         };
         foreach (var pair in Environment) start.EnvironmentVariables[pair.Key] = pair.Value;
