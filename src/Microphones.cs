@@ -16,12 +16,14 @@ internal static class Microphones {
     /// </summary>
     internal static Microphone[] Read() {
         var found = new List<Microphone>();
-        MMDeviceEnumerator endpoints = new MMDeviceEnumerator();
-        // Without any recording device Windows has no default, which is not an error here.
-        string defaultId = endpoints.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console)
-            ? endpoints.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console).ID : null;
-        foreach (MMDevice device in endpoints.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
-            found.Add(new Microphone { id = device.ID, name = device.FriendlyName, isDefault = device.ID == defaultId });
+        using (MMDeviceEnumerator endpoints = new MMDeviceEnumerator()) {
+            // Without any recording device Windows has no default, which is not an error here.
+            string defaultId = null;
+            if (endpoints.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console))
+                using (MMDevice device = endpoints.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console)) defaultId = device.ID;
+            foreach (MMDevice device in endpoints.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
+                using (device) found.Add(new Microphone { id = device.ID, name = device.FriendlyName, isDefault = device.ID == defaultId });
+        }
         return found.ToArray();
     }
 }
