@@ -63,13 +63,14 @@ internal sealed class MatchTracker {
         status.serverId = file == null ? null : file.serverId;
         // The file names the match only when it was written on joining this lobby.
         string assigned = file != null && file.IsJoinWrite(DateTime.UtcNow) ? file.assigned : null;
+        LiveTeam.DraftRoster found = null;
         if (status.serverId != null) {
             string connection = status.steamId + "/" + status.serverId + "/" + file.lobbyStarted.Ticks;
             if (connection != draftConnection) {
                 draftConnection = connection;
                 draft = null;
             }
-            LiveTeam.DraftRoster found = phase == null ? null : live.FindDraft(status.steamId, status.serverId, file.lobbyStarted, assigned);
+            found = phase == null ? null : live.FindDraft(status.steamId, status.serverId, file.lobbyStarted, assigned);
             if (found != null) draft = found;
         }
         status.matchId = assigned ?? (draft == null ? null : draft.MatchId);
@@ -77,9 +78,9 @@ internal sealed class MatchTracker {
         status.matchScope = status.matchId == null ? null : "current";
         if (phase != null) {
             status.team = draft == null || draft.MatchId != status.matchId ? null : draft.Team;
-            // The side seen in the draft is remembered, so Find knows it after the draft and
+            // A newly answered draft side is remembered, so Find knows it after the draft and
             // after a restart.
-            if (status.team != null) live.Remember(status);
+            if (found != null && status.team != null) live.Remember(status);
             return;
         }
         status.team = live.Find(status) ?? (file == null || file.resultId != status.matchId ? null : FileTeam(file, status.steamId));
