@@ -102,7 +102,8 @@ internal sealed class TrackerVoice : IDisposable {
         lock (playback) {
             // Speakers are narrowed at once from the current roster; the server learns the list on
             // the next send loop.
-            if (audio != null && room != null) audio.KeepSpeakers(room.members.Select(p => p.id).Except(ids));
+            VoiceRoom current = room;
+            if (audio != null && current != null) audio.KeepSpeakers(current.members.Select(p => p.id).Except(ids));
         }
     }
 
@@ -117,7 +118,7 @@ internal sealed class TrackerVoice : IDisposable {
                 try { await Connect(token); } catch (Exception ex) when (ex is WebSocketException || ex is IOException || ex is OperationCanceledException) { }
                 // A connection that stayed up for a while resets the backoff.
                 if (DateTime.UtcNow - started > TimeSpan.FromMinutes(1)) delay = TimeSpan.FromSeconds(2);
-                status = "Voice service unavailable. Retrying automatically…";
+                if (!stop.IsCancellationRequested) status = "Voice service unavailable. Retrying automatically…";
                 // Cancelling stop throws here, which ends Run through the general catch without
                 // overwriting the status.
                 await Task.Delay(delay, stop.Token);
