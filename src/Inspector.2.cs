@@ -32,7 +32,7 @@ internal class Owners {
    int n=0; IntPtr p=IntPtr.Zero;
    try {
     for(int tries=0;;tries++) {
-     uint r=kind==0 ? GetExtendedUdpTable(p,ref n,false,2,1,0) : GetExtendedTcpTable(p,ref n,false,2,5,0);
+     uint r=kind==0 ? GetExtendedUdpTable(p,ref n,false,(int)AddressFamily.InterNetwork,1,0) : GetExtendedTcpTable(p,ref n,false,(int)AddressFamily.InterNetwork,5,0);
      if(r==0) break;
      // 122 is the buffer-too-small result; n then holds the needed size. Any other failure, an
      // implausible size, or a fifth failed attempt throws.

@@ -42,14 +42,13 @@ namespace DotaInspector {
                 if (new AssemblyName(e.Name).Name != "NAudio") return null;
                 using (Stream s = typeof(App).Assembly.GetManifestResourceStream("NAudio.dll")) using (BinaryReader r = new BinaryReader(s)) return Assembly.Load(r.ReadBytes((int)s.Length));
             };
-            const string appVersion = "0.13.1";
             if (args.Length == 1 && args[0] == "--version-status") {
                 using (StreamWriter writer = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false))) {
                     ClientVersions vs = ClientVersions.Check();
                     // Exit code 0 only when the version check returned data; otherwise an error
                     // object is printed and the code is 1.
-                    if (vs != null) { writer.WriteLine(Data.Json(new { app = appVersion, client = vs.latest, supported = vs.minimumSupported, maximum = vs.maximumSupported, supports = vs.Supports(appVersion), update = vs.HasUpdate(appVersion), url = vs.downloadUrl })); return 0; }
-                    writer.WriteLine(Data.Json(new { app = appVersion, error = "Version check unavailable." }));
+                    if (vs != null) { writer.WriteLine(Data.Json(new { app = AppInfo.Release, client = vs.latest, supported = vs.minimumSupported, maximum = vs.maximumSupported, supports = vs.Supports(AppInfo.Release), update = vs.HasUpdate(AppInfo.Release), url = vs.downloadUrl })); return 0; }
+                    writer.WriteLine(Data.Json(new { app = AppInfo.Release, error = "Version check unavailable." }));
                     return 1;
                 }
             }

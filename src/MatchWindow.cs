@@ -254,7 +254,7 @@ namespace DotaInspector
                     {
                         Controls[0].Dispose();
                     }
-                    if (room != null && room.room == "general")
+                    if (room != null && room.room == TrackerVoice.General)
                     {
                         Controls.Add(Team("General", Ember, members, null));
                     }
@@ -482,15 +482,15 @@ namespace DotaInspector
         {
             get
             {
-                return versionRejected || (versions != null && !versions.Supports("0.13.1"));
+                return versionRejected || (versions != null && !versions.Supports(AppInfo.Release));
             }
         }
 
         private void DisplayVersion()
         {
             bool blocked = VersionBlocked;
-            bool available = versions != null && versions.HasUpdate("0.13.1");
-            string installed = "Installed 0.13.1";
+            bool available = versions != null && versions.HasUpdate(AppInfo.Release);
+            string installed = "Installed " + AppInfo.Release;
             versionLabel.Text = versions == null ? installed + (versionOffline ? "  ·  Version check unavailable" : "  ·  Checking latest…") :
                 installed + "  ·  Latest " + versions.latest + (versionOffline ? " (last checked)" : "");
             versionLabel.ForeColor = blocked ? Ember : MutedColor;
@@ -521,7 +521,7 @@ namespace DotaInspector
         {
             get
             {
-                return versions != null && versions.ClientAhead("0.13.1");
+                return versions != null && versions.ClientAhead(AppInfo.Release);
             }
         }
 
@@ -552,7 +552,7 @@ namespace DotaInspector
                 string activeSpeaker = voice == null ? null : voice.SpeakingPlayer;
                 if (activeSpeaker != null)
                 {
-                    return new TalkBadge(activeSpeaker, "Talking");
+                    return new TalkBadge(activeSpeaker, TalkBadge.Talking);
                 }
                 if (voice == null || !voice.InChannel)
                 {
@@ -573,7 +573,7 @@ namespace DotaInspector
                 : micMuted ? "Mic muted"
                 : voice == null || !voice.InChannel ? "No voice channel"
                 : inputId == null || voice.audioError != null ? "Mic unavailable"
-                : voice.SpeakingPlayer == null ? "G held" : "Talking";
+                : voice.SpeakingPlayer == null ? "G held" : TalkBadge.Talking;
             return new TalkBadge(player, label);
         }
 
@@ -978,7 +978,7 @@ namespace DotaInspector
         {
             // Muted players are stored per account, so a change of account stops voice and loads
             // that account's list; only 17 character ids are kept from the stored list.
-            string identity = s.steamId ?? "local";
+            string identity = s.steamId ?? TrackerVoice.GuestAccount;
             if (identity != voiceAccount)
             {
                 StopVoice();
@@ -1098,11 +1098,11 @@ namespace DotaInspector
                 : voice == null || room != null && room.room == null ? WaitingStatus()
                 : voice.status;
             bool wantsGeneral = voice != null && voice.WantsGeneral;
-            if (wantsGeneral && room != null && room.room != "general")
+            if (wantsGeneral && room != null && room.room != TrackerVoice.General)
             {
                 detail = "Joining General…";
             }
-            else if (!wantsGeneral && room != null && room.room == "general")
+            else if (!wantsGeneral && room != null && room.room == TrackerVoice.General)
             {
                 detail = "Leaving General…";
             }

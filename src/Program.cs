@@ -77,7 +77,7 @@ namespace DotaInspector
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
                     System.Configuration.ConfigurationManager.AppSettings["VersionPolicyUrl"] ?? "https://api.fendavex.example/voice/version");
-            request.Headers["X-FendaVex-Version"] = "0.13.1";
+            request.Headers["X-FendaVex-Version"] = AppInfo.Release;
             // Redirects are not followed, so the policy only comes from this host. The cache is
             // bypassed so a stale policy is never served.
             request.AllowAutoRedirect = false;

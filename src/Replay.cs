@@ -16,9 +16,9 @@ internal class Replay { // Extract match details and Dota network messages from 
   counts[name] = value+1;
  }
  private static byte[] Frame(BinaryReader r, uint cmd, uint length) {
-  // Each command body is capped at 32 MiB (33554432 bytes) before allocation, so a corrupt length
+  // Each command body is capped at 32 MiB (Blocks.Limit) before allocation, so a corrupt length
   // cannot force a huge buffer.
-  if(length > 33554432) throw Data.Bad("Oversized replay command.");
+  if(length > Blocks.Limit) throw Data.Bad("Oversized replay command.");
   byte[] raw = Blocks.Exact(r, (int)length);
   // Bit 64 of the command marks a compressed body; it is cleared elsewhere to get the command
   // kind.

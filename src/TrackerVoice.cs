@@ -79,7 +79,7 @@ internal sealed class TrackerVoice : IDisposable {
         : this(id, new Uri(System.Configuration.ConfigurationManager.AppSettings["VoiceConnectUrl"] ?? "wss://api.voiceservice.example/voice/connect"), () => new VoiceAudio(), VoiceAudio.Gate) { }
 
     internal TrackerVoice(string id, Uri endpoint, Func<IVoiceAudio> createAudio, Func<bool, bool, bool, bool> transmit, Func<string, string> deviceKey = null) {
-        account = id; this.endpoint = endpoint; this.createAudio = createAudio; this.transmit = transmit; this.deviceKey = deviceKey ?? (player => VoiceDevice.KeyFor(player, @"HKEY_CURRENT_USER\Software\UnMuteDota\TrackerVoice"));
+        account = id; this.endpoint = endpoint; this.createAudio = createAudio; this.transmit = transmit; this.deviceKey = deviceKey ?? (player => VoiceDevice.KeyFor(player, VoiceDevice.Settings));
     }
 
     // Waits for the previous instance before opening a new shared audio stream.
@@ -153,7 +153,7 @@ internal sealed class TrackerVoice : IDisposable {
             using (var send = new SemaphoreSlim(1)) {
                 using (IVoiceAudio sound = createAudio()) {
                     ws.Options.SetRequestHeader("Authorization", "Device " + token);
-                    ws.Options.SetRequestHeader("X-UnMuteDota-Version", "0.13.1");
+                    ws.Options.SetRequestHeader(AppInfo.VersionHeader, AppInfo.Release);
                     // The connect attempt gives up after 8 seconds; the timeout is then cleared so
                     // the session lasts until cancelled.
                     session.CancelAfter(8000);

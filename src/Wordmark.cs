@@ -3,7 +3,7 @@ using System.Windows.Forms;
 namespace DotaInspector {
 internal sealed class Wordmark : Control { // Keep Segoe and ClearType on Windows 7-11.
  internal Wordmark() {
-  this.Text = "unMuteDota"; this.AccessibleName = this.Text; this.Dock = DockStyle.Fill; this.Margin = Padding.Empty;
+  this.Text = AppInfo.Name; this.AccessibleName = this.Text; this.Dock = DockStyle.Fill; this.Margin = Padding.Empty;
   this.SetStyle(ControlStyles.SupportsTransparentBackColor, true); this.BackColor = Color.Transparent;
   this.Font = new Font("Segoe UI", 23F, FontStyle.Bold | FontStyle.Italic);
  }

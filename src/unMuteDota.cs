@@ -102,7 +102,7 @@ namespace DotaInspector {
 
         internal static bool TalkKeyDown {
             // The high bit of GetAsyncKeyState means the key is down right now.
-            get { return (GetAsyncKeyState(71) & 0x8000) != 0; }
+            get { return (GetAsyncKeyState((int)Keys.G) & 0x8000) != 0; }
         }
 
         /// <summary>
