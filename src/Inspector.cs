@@ -57,7 +57,7 @@ namespace DotaInspector {
             if (args.Length == 1 && args[0] == "--microphones") { try { using (var writer = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false))) writer.WriteLine(Data.Json(Microphones.Read())); return 0; } catch (Exception ex) { Console.Error.WriteLine("Could not read Windows recording devices. " + ex.Message); return 1; } }
             // No arguments opens the desktop tracker, and --tray starts it with true.
             if (args.Length == 0 || (args.Length == 1 && args[0] == "--tray")) { System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false); return TrackerDesktop.Run(args.Length != 0); }
-            if (args.Length == 1 && args[0] == "--inspect-window") { System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false); System.Windows.Forms.Application.Run(new InspectorWindow((string)null)); return 0; }
+            if (args.Length == 1 && args[0] == "--inspect-window") { System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false); System.Windows.Forms.Application.Run(new InspectorWindow(null)); return 0; }
             if ((args.Length == 2 || (args.Length == 3 && args[2] == "--raw")) && args[0] == "--live-window") { System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false); InspectorWindow live = new InspectorWindow(args[1]); if (args.Length == 3) live.IncludeBytes(); System.Windows.Forms.Application.Run(live); return 0; }
             string output = null;
             try {

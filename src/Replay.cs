@@ -89,7 +89,7 @@ internal class Replay { // Extract match details and Dota network messages from 
   object raw; if(!m.TryGetValue(field, out raw) || !(raw is uint)) return;
   // An id outside the table, or one that maps to an empty name, leaves the message unchanged
   // rather than adding an empty label.
-  uint id = (uint)raw; if((long)id < names.Count && names[(int)id].Length > 0) m[label] = names[(int)id];
+  uint id = (uint)raw; if(id < names.Count && names[(int)id].Length > 0) m[label] = names[(int)id];
  }
  private void Packet(Cursor msg, int tick) {
   Bits bits = new Bits(msg.Child(3));

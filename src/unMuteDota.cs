@@ -310,20 +310,20 @@ namespace DotaInspector {
                 Cursor x = c.Take(8);
                 if (f.Type == 1) return Number(BitConverter.ToDouble(x.B, x.P));
                 return f.Type == 16
-                    ? ((object)BitConverter.ToInt64(x.B, x.P).ToString(CultureInfo.InvariantCulture))
+                    ? BitConverter.ToInt64(x.B, x.P).ToString(CultureInfo.InvariantCulture)
                     : Data.Exact(BitConverter.ToUInt64(x.B, x.P));
             }
             if (wire == 5) {
                 Cursor x = c.Take(4);
                 if (f.Type == 2) return Number(BitConverter.ToSingle(x.B, x.P));
                 return f.Type == 15
-                    ? ((object)BitConverter.ToInt32(x.B, x.P))
-                    : ((object)BitConverter.ToUInt32(x.B, x.P));
+                    ? (object)BitConverter.ToInt32(x.B, x.P)
+                    : BitConverter.ToUInt32(x.B, x.P);
             }
             if (wire == 2) {
                 Cursor x = c.Blob();
                 if (f.Type == 11) return Read(f.Ref, x, depth + 1, ref budget);
-                return f.Type == 9 ? ((object)Encoding.UTF8.GetString(x.B, x.P, x.Left)) : ((object)x.Base64());
+                return f.Type == 9 ? Encoding.UTF8.GetString(x.B, x.P, x.Left) : x.Base64();
             }
             ulong v = c.Var();
             switch (f.Type) {
@@ -336,7 +336,7 @@ namespace DotaInspector {
                     int e = (int)v;
                     Dictionary<int, string> vals;
                     string name;
-                    return enums.TryGetValue(f.Ref, out vals) && vals.TryGetValue(e, out name) ? ((object)name) : ((object)e);
+                    return enums.TryGetValue(f.Ref, out vals) && vals.TryGetValue(e, out name) ? name : (object)e;
                 // Zigzag decoding: 0 becomes 0, 1 becomes -1, 2 becomes 1, and 3 becomes -2.
                 case 17: return (int)((uint)v >> 1) ^ -((int)v & 1);
                 case 18: return ((long)(v >> 1) ^ -((long)v & 1)).ToString(CultureInfo.InvariantCulture);
