@@ -198,7 +198,7 @@ namespace DotaInspector
             cancel = new CancellationTokenSource(); EnableUi();
             // The checkbox values are copied on the UI thread before the background task starts,
             // because controls must not be read from that thread.
-            bool a=all.Checked, bytes=raw.Checked;
+            bool allMessages=all.Checked, bytes=raw.Checked;
             var token = cancel.Token;
             if (mode == "live") view.Text = "Packets are saved to packets.jsonl. Dota’s published player status is saved to player-status.jsonl.";
             else if (mode == "player") view.Text = "Recording the player, queue, hero, level and game mode when Dota publishes them.\r\n" + Path.Combine(session, "player-status.jsonl");
@@ -206,7 +206,7 @@ namespace DotaInspector
             state.Text = mode == "live" ? "Opening capture…" : mode == "player" ? "Reading Steam presence…" : "Reading file…";
             try
             {
-                string result = await Task.Run(() => Outputs.Run(mode, input, session, a, bytes, token, s =>
+                string result = await Task.Run(() => Outputs.Run(mode, input, session, allMessages, bytes, token, s =>
                     BeginInvoke(new Action(() =>
                     {
                         int n = s.IndexOf('\n');
@@ -271,14 +271,14 @@ namespace DotaInspector
         }
         static Dictionary<string, object> Challenge(Cursor c)
         {
-            // The first byte is read before the byte count is captured. A type-32 request is
+            // The byte count is captured before the first byte is read. A type-32 request is
             // accepted only when the whole payload is at least 512 bytes.
-            if (c.Left < 2) return null; int at = c.Left, type = c.Byte(); if (type != 32 && type != 33) return null;
+            if (c.Left < 2) return null; int size = c.Left, type = c.Byte(); if (type != 32 && type != 33) return null;
             try
             {
                 if (type == 32)
                 {
-                    if (at < 512) return null;
+                    if (size < 512) return null;
                     // The request length is little-endian, so the bytes 0x10 0x00 give 16. Reading
                     // is then limited to that many bytes.
                     int length = c.Byte() | (c.Byte() << 8); c = c.Take(length);

@@ -27,7 +27,7 @@ internal class Owners {
  static uint Addr(IntPtr p,int i) { return (uint)Marshal.ReadInt32(p,i); }
  public static Owners Read(string local,HashSet<int> pids) {
   var o=new Owners(); var owned=new HashSet<int>();
-  uint local_addr=BitConverter.ToUInt32(IPAddress.Parse(local).GetAddressBytes(),0);
+  uint localAddress=BitConverter.ToUInt32(IPAddress.Parse(local).GetAddressBytes(),0);
   for(int kind=0;kind<=1;kind++) {
    int n=0; IntPtr p=IntPtr.Zero;
    try {
@@ -53,13 +53,13 @@ internal class Owners {
       // A UDP socket bound to any address (0) or the chosen address counts. Ports also held by
       // other processes go to owned and are removed from the result afterwards, so a shared port
       // never matches.
-      if(a==0 || a==local_addr) { int pid=Marshal.ReadInt32(p,q+8);
+      if(a==0 || a==localAddress) { int pid=Marshal.ReadInt32(p,q+8);
        bool dota2=pids.Contains(pid);
        (dota2?o.udp:owned).Add(port); }
      } else {
       // Only rows on the chosen address owned by a listed process are kept; listeners on any
       // address never match.
-      if(Addr(p,q+4)!=local_addr || !pids.Contains(Marshal.ReadInt32(p,q+20))) continue;
+      if(Addr(p,q+4)!=localAddress || !pids.Contains(Marshal.ReadInt32(p,q+20))) continue;
       // TCP rows are keyed by local port, remote address and remote port, so only the exact
       // connection matches.
       o.tcp.Add(Port(p,q+8)+"/"+new IPAddress((long)Addr(p,q+12))+"/"+Port(p,q+16));
@@ -100,23 +100,23 @@ internal class Capture {
    // arrive.
    s.ReceiveTimeout=250; s.ReceiveBufferSize=1048576;
    byte[] buffer=new byte[65535]; Stopwatch clock=Stopwatch.StartNew(); Owners owners=null; var recent=new Queue<string>();
-   using(StreamWriter raw_output=Outputs.Writer(dir,"packets.jsonl")){
+   using(StreamWriter output=Outputs.Writer(dir,"packets.jsonl")){
     while(!cancel.IsCancellationRequested){
      // The endpoint tables and process list are rebuilt about once a second, so new connections
      // appear within that delay.
      if(owners==null || clock.ElapsedMilliseconds>=1000){
       var pids=new HashSet<int>();
       foreach(Process proc in Process.GetProcessesByName("dota2")) using(proc) pids.Add(proc.Id);
-      owners=Owners.Read(local,pids); clock.Restart(); raw_output.Flush();
+      owners=Owners.Read(local,pids); clock.Restart(); output.Flush();
       status(pids.Count==0 ? "Waiting for dota2.exe on "+local+"…" : string.Format("{0:N0} packets · {1:N0} bytes · {2} Dota endpoints on {3}\n{4}",count,bytes,owners.Count,local,string.Join("\r\n",recent.ToArray())));
      }
      int n;
      try { n=s.Receive(buffer); }
      catch(SocketException e) { if(e.SocketErrorCode==SocketError.TimedOut || e.SocketErrorCode==SocketError.WouldBlock) continue; throw; }
      Packet p=Packet.Read(buffer,0,n); if(p==null)continue;
-     string dir_name=owners.Direction(p,local); if(dir_name==null) continue;
-      var row=p.Row(DateTime.UtcNow,"live",dir_name,raw);
-      raw_output.WriteLine(Data.Json(row)); count++; bytes+=p.IpLength;
+     string direction=owners.Direction(p,local); if(direction==null) continue;
+      var row=p.Row(DateTime.UtcNow,"live",direction,raw);
+      output.WriteLine(Data.Json(row)); count++; bytes+=p.IpLength;
       // Keeps the status preview to the last 12 packets.
       if(recent.Count>=12)recent.Dequeue(); recent.Enqueue(p.Preview(row,raw));
     }
@@ -143,9 +143,9 @@ internal class Capture {
    DateTime epoch=new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc);
    while(r.BaseStream.Position<r.BaseStream.Length){
     cancel.ThrowIfCancellationRequested();
-    byte[] q=Blocks.Exact(r,16); uint sec=U32(q,0,le),frac=U32(q,4,le),len=U32(q,8,le),ori=U32(q,12,le);
+    byte[] q=Blocks.Exact(r,16); uint sec=U32(q,0,le),frac=U32(q,4,le),len=U32(q,8,le),original=U32(q,12,le);
      // A captured length above the original length, or above 1 MiB, marks a corrupt record.
-     if(len>1048576 || len>ori) throw Data.Bad("Invalid PCAP record size.");
+     if(len>1048576 || len>original) throw Data.Bad("Invalid PCAP record size.");
      byte[] data=Blocks.Exact(r,(int)len); int off=0; frames++;
      if(network==1) {
       if(data.Length<14)continue;

@@ -74,18 +74,18 @@ namespace DotaInspector
                 // events.
                 bool hover = ClientRectangle.Contains(PointToClient(System.Windows.Forms.Cursor.Position));
                 Color surface = muted ? Color.FromArgb(75, 42, 32) : PanelColor;
-                Rectangle surfacePath = new Rectangle(1, 1, Width - 3, Height - 3);
+                Rectangle surfaceBounds = new Rectangle(1, 1, Width - 3, Height - 3);
                 using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath())
                 using (SolidBrush fill = new SolidBrush(hover ? ControlPaint.Light(surface, 0.12f) : surface))
                 using (Pen outline = new Pen(muted ? Ember : BorderColor))
                 {
                     // The corner diameter is capped by the height, so short buttons still get a
                     // closed, valid path.
-                    int radius = Math.Min(12, surfacePath.Height);
-                    path.AddArc(surfacePath.Left, surfacePath.Top, radius, radius, 180, 90);
-                    path.AddArc(surfacePath.Right - radius, surfacePath.Top, radius, radius, 270, 90);
-                    path.AddArc(surfacePath.Right - radius, surfacePath.Bottom - radius, radius, radius, 0, 90);
-                    path.AddArc(surfacePath.Left, surfacePath.Bottom - radius, radius, radius, 90, 90);
+                    int radius = Math.Min(12, surfaceBounds.Height);
+                    path.AddArc(surfaceBounds.Left, surfaceBounds.Top, radius, radius, 180, 90);
+                    path.AddArc(surfaceBounds.Right - radius, surfaceBounds.Top, radius, radius, 270, 90);
+                    path.AddArc(surfaceBounds.Right - radius, surfaceBounds.Bottom - radius, radius, radius, 0, 90);
+                    path.AddArc(surfaceBounds.Left, surfaceBounds.Bottom - radius, radius, radius, 90, 90);
                     path.CloseFigure();
                     g.FillPath(fill, path);
                     g.DrawPath(outline, path);
@@ -125,7 +125,7 @@ namespace DotaInspector
                 }
                 if (Focused && ShowFocusCues)
                 {
-                    ControlPaint.DrawFocusRectangle(g, Rectangle.Inflate(surfacePath, -3, -3), accent, surface);
+                    ControlPaint.DrawFocusRectangle(g, Rectangle.Inflate(surfaceBounds, -3, -3), accent, surface);
                 }
             }
         }

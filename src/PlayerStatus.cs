@@ -199,8 +199,8 @@ namespace DotaInspector
             if (client == IntPtr.Zero) throw new IOException("Unsupported Steam client interface.");
             // The release functions are resolved before the pipe is opened, so a missing export
             // cannot leave a pipe unreleased.
-            ReleasePipe release_pipe = api.Get<ReleasePipe>("SteamAPI_ISteamClient_BReleaseSteamPipe");
-            ReleaseUser release_user = api.Get<ReleaseUser>("SteamAPI_ISteamClient_ReleaseUser");
+            ReleasePipe releasePipe = api.Get<ReleasePipe>("SteamAPI_ISteamClient_BReleaseSteamPipe");
+            ReleaseUser releaseUser = api.Get<ReleaseUser>("SteamAPI_ISteamClient_ReleaseUser");
             int pipe = api.Get<CreatePipe>("SteamAPI_ISteamClient_CreateSteamPipe")(client);
             if (pipe == 0) throw new IOException("Steam client is unavailable.");
             try
@@ -209,27 +209,27 @@ namespace DotaInspector
                 if (user == 0) throw new IOException("No active Steam user.");
                 try
                 {
-                    IntPtr user_interface = api.Get<Interface>("SteamAPI_ISteamClient_GetISteamUser")(client, user, pipe, "SteamUser023");
-                    IntPtr friends_interface = api.Get<Interface>("SteamAPI_ISteamClient_GetISteamFriends")(client, user, pipe, "SteamFriends018");
-                    if (user_interface == IntPtr.Zero || friends_interface == IntPtr.Zero) throw new IOException("Steam presence interface unavailable.");
-                    ulong id = api.Get<GetId>("SteamAPI_ISteamUser_GetSteamID")(user_interface);
+                    IntPtr steamUser = api.Get<Interface>("SteamAPI_ISteamClient_GetISteamUser")(client, user, pipe, "SteamUser023");
+                    IntPtr friends = api.Get<Interface>("SteamAPI_ISteamClient_GetISteamFriends")(client, user, pipe, "SteamFriends018");
+                    if (steamUser == IntPtr.Zero || friends == IntPtr.Zero) throw new IOException("Steam presence interface unavailable.");
+                    ulong id = api.Get<GetId>("SteamAPI_ISteamUser_GetSteamID")(steamUser);
                     if (id == 0) throw new IOException("Steam has no active account.");
                     result.steamId = Data.Exact(id);
-                    result.player = Utf8(api.Get<GetName>("SteamAPI_ISteamFriends_GetPersonaName")(friends_interface));
+                    result.player = Utf8(api.Get<GetName>("SteamAPI_ISteamFriends_GetPersonaName")(friends));
                     GetPresence get = api.Get<GetPresence>("SteamAPI_ISteamFriends_GetFriendRichPresence");
-                    result.presence = Utf8(get(friends_interface, id, "status"));
-                    result.display = Utf8(get(friends_interface, id, "steam_display"));
+                    result.presence = Utf8(get(friends, id, "status"));
+                    result.display = Utf8(get(friends, id, "steam_display"));
                     result.searching = PlayerStatus.QueueState(result.presence, result.display);
-                    string watchable = Utf8(get(friends_interface, id, "WatchableGameID"));
+                    string watchable = Utf8(get(friends, id, "WatchableGameID"));
                     ulong watchableId;
                     if (ulong.TryParse(watchable, out watchableId) && watchableId != 0) result.watchableGameId = Data.Exact(watchableId);
                     // The param keys only carry mode, level and hero in the "playing as" state, so
                     // they are read only then.
                     if (PlayerStatus.PresenceToken(result.presence, result.display) == "#DOTA_RP_PLAYING_AS")
                     {
-                        string mode = Utf8(get(friends_interface, id, "param0"));
-                        string level = Utf8(get(friends_interface, id, "param1"));
-                        string hero = Utf8(get(friends_interface, id, "param2"));
+                        string mode = Utf8(get(friends, id, "param0"));
+                        string level = Utf8(get(friends, id, "param1"));
+                        string hero = Utf8(get(friends, id, "param2"));
                         int number;
                         // 11 is the length of "#game_mode_"; "#game_mode_22" gives 22.
                         if (mode != null && mode.StartsWith("#game_mode_", StringComparison.Ordinal) && Int32.TryParse(mode.Substring(11), out number)) result.gameModeId = number;
@@ -238,9 +238,9 @@ namespace DotaInspector
                         if (hero != null && hero.StartsWith("#npc_dota_hero_", StringComparison.Ordinal)) result.hero = hero.Substring(15);
                     }
                 }
-                finally { release_user(client, pipe, user); }
+                finally { releaseUser(client, pipe, user); }
             }
-            finally { release_pipe(client, pipe); }
+            finally { releasePipe(client, pipe); }
         }
     }
 

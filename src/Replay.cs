@@ -75,14 +75,14 @@ internal class Replay { // Extract match details and Dota network messages from 
    if(tag != 10) { table.Skip(tag & 7); continue; }
    Cursor item = table.Blob(); Cursor requested = item.Child(1);
    if(requested.Left == 0 || Encoding.UTF8.GetString(requested.B, requested.P, requested.Left) != "CombatLogNames") continue;
-   List<string> name = new List<string>();
+   List<string> found = new List<string>();
    while(item.Left > 0) {
     int part = item.Tag();
     if(part != 18) { item.Skip(part & 7); continue; }
     Cursor value = item.Blob().Child(1);
-    name.Add(Encoding.UTF8.GetString(value.B, value.P, value.Left));
+    found.Add(Encoding.UTF8.GetString(value.B, value.P, value.Left));
    }
-   names = name;
+   names = found;
   }
  }
  private void Resolve(Dictionary<string,object> m, string field, string label) {

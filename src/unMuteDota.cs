@@ -134,7 +134,7 @@ namespace DotaInspector {
         static extern uint QuerySize(IntPtr device, uint message, out uint bytes, IntPtr unused);
         [DllImport("winmm.dll", EntryPoint = "waveInMessage", ExactSpelling = true, CharSet = CharSet.Unicode)]
         static extern uint QueryId(IntPtr device, uint message, StringBuilder buffer, UIntPtr bytes);
-        const uint WidmMessage = 2065, WidmSize = 2066;
+        const uint DrvQueryFunctionInstanceId = 2065, DrvQueryFunctionInstanceIdSize = 2066;
 
         /// <summary>
         /// Maps an endpoint id string to a waveIn device number by asking each device for its id.
@@ -146,11 +146,11 @@ namespace DotaInspector {
                 uint bytes;
                 // The first query returns the id size in bytes, including the terminator. Sizes
                 // outside 2 to 65536 are skipped rather than allocated.
-                if (QuerySize(device, WidmSize, out bytes, IntPtr.Zero) == 0 &&
+                if (QuerySize(device, DrvQueryFunctionInstanceIdSize, out bytes, IntPtr.Zero) == 0 &&
                     bytes >= 2 && bytes <= 65536) {
                     // Two bytes per UTF-16 character.
                     StringBuilder value = new StringBuilder((int)bytes / 2);
-                    if (QueryId(device, WidmMessage, value, new UIntPtr(bytes)) == 0 &&
+                    if (QueryId(device, DrvQueryFunctionInstanceId, value, new UIntPtr(bytes)) == 0 &&
                         string.Equals(value.ToString(), inputId, StringComparison.OrdinalIgnoreCase))
                         return i;
                 }
